@@ -46,8 +46,6 @@ namespace NoahDatabaseCore.AdvancedSearch
             // an empty list stops the search with an empty final result.
             if (asd.CategoryIDsForPatients != null && asd.CategoryIDsForPatients.Length > 0)
             {
-                // GetPatientFromCategories always returns an empty list, so any category IDs end
-                // the search with no patients.
                 List<int> result = GetPatientFromCategories(asd);
                 if (result == null)
                     return false;
@@ -167,6 +165,32 @@ namespace NoahDatabaseCore.AdvancedSearch
                 }
             }
 
+            if (asd.ActionUserName != null && asd.ActionUserName.Trim() != "")
+            {
+                List<int> result = GetPatientsFromOtherDataBasedOnActionUserName(asd);
+                if (result == null)
+                    return false;
+
+                if (!_searchHelper.ContinueSearch(result, _multiResultList))
+                {
+                    finalResultList = new List<int>();
+                    return true;
+                }
+            }
+
+            if (asd.PatientUserName != null && asd.PatientUserName.Trim() != "")
+            {
+                List<int> result = GetPatientsFromOtherDataBasedOnPatientUserName(asd);
+                if (result == null)
+                    return false;
+
+                if (!_searchHelper.ContinueSearch(result, _multiResultList))
+                {
+                    finalResultList = new List<int>();
+                    return true;
+                }
+            }
+
             // Reached only when no criterion gave an empty list. If no criterion was set, the
             // reduction of zero lists returns an empty list.
             finalResultList = _searchHelper.ReduceMultiResultList(_multiResultList);
@@ -202,9 +226,23 @@ namespace NoahDatabaseCore.AdvancedSearch
         }
 
 
+        /// <summary>
+        /// The patients in any of the categories, each category ID a parameter.
+        /// </summary>
         private List<int> GetPatientFromCategories(AdvancedSearchData asd)
         {
-            return new List<int>();
+            SqlCommand command = new SqlCommand();
+            List<string> parameterNames = new List<string>();
+
+            for (int i = 0; i < asd.CategoryIDsForPatients.Length; i++)
+            {
+                parameterNames.Add("@CategoryID" + i);
+                command.Parameters.Add(parameterNames[i], SqlDbType.Int).Value = asd.CategoryIDsForPatients[i];
+            }
+
+            command.CommandText = "SELECT DISTINCT PatientID FROM PatientCategory WHERE CategoryID IN (" + String.Join(", ", parameterNames) + ")";
+
+            return _searchHelper.DoQuery(command, "Categories");
         }
 
         /// <summary>

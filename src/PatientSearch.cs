@@ -58,23 +58,14 @@ namespace NoahDatabaseCore.AdvancedSearch
         }
 
         /// <summary>
-        /// Every call passes override=true, so each fragment starts with "WHERE". The second and
-        /// later fragments are also prefixed with AND/OR. For example, two criteria give " WHERE c1
-        /// AND  WHERE c2 ".
+        /// The base query already holds the WHERE clause, so every criterion is joined to it with
+        /// AND/OR.
         /// </summary>
         private string AddToGroup<T>(LogicalOperator logicalOperator, string condition, string parameterName, SqlDbType parameterType, T dataValue, ref int groupCount)
         {
-            if (groupCount == 0)
-            {
-                groupCount++;
-
-                return String.Format("{0}", AddWhere(logicalOperator, condition, parameterName, parameterType, dataValue, true));
-            }
-
             groupCount++;
-            string operatorDescriptor = logicalOperator == LogicalOperator.And ? "AND" : "OR";
 
-            return String.Format("{0} {1}", operatorDescriptor, AddWhere(logicalOperator, condition, parameterName, parameterType, dataValue, true));
+            return AddWhere(logicalOperator, condition, parameterName, parameterType, dataValue);
         }
 
         internal bool Search(AdvancedSearchData asd, ref List<int> finalResultList)
@@ -106,7 +97,7 @@ namespace NoahDatabaseCore.AdvancedSearch
             const string noDateValue = "0001-01-01 00:00:00.000";
             const string userType = "Patient";
 
-            // The base query already contains a WHERE, and every criterion is appended after it.
+            // The base query already contains a WHERE, and every criterion is joined to it with AND.
             string queryDefaultSchema = " SELECT Patient.PatientID, Patient.Birthday FROM [NOAHDatabaseName].dbo.Patient  " + 
                                         " INNER JOIN Session S ON Patient.PatientID = S.PatientID AND Patient.SessionTimestamp = S.Timestamp " + 
                                         " INNER JOIN LastAction LA ON S.ActionID = LA.ActionID   " + 
@@ -117,6 +108,7 @@ namespace NoahDatabaseCore.AdvancedSearch
             // Each call replaces _command, so AddWhere binds the parameters to the command for
             // this query.
             _command = new SqlCommand();
+            _whereClauseInUse = true;
 
             int groupCount = 0;
 

@@ -66,7 +66,7 @@ namespace NoahDatabaseCore.AdvancedSearch
             if (asd.LastAction != null)
             {
                 // we start the timestamp from midnight
-                var startDate = new DateTime(asd.StartDateAndTime.Year, asd.StartDateAndTime.Month, asd.StartDateAndTime.Day, 0, 0, 0, 0).AddDays(1);
+                var startDate = new DateTime(asd.StartDateAndTime.Year, asd.StartDateAndTime.Month, asd.StartDateAndTime.Day, 0, 0, 0, 0);
 
                 if (string.IsNullOrEmpty(asd.UserName))
                     return GetPatientsWithActionsInDateInterval(asd.LastAction, startDate, asd.EndDateAndTime);
