@@ -115,8 +115,8 @@ namespace NoahDatabaseCore.AdvancedSearch
         }
 
         /// <summary>
-        /// Any failure is logged as fatal and yields an empty list, so callers cannot tell an error
-        /// from "no journal actions".
+        /// Any failure is logged as fatal and yields null, so callers can tell an error from "no
+        /// journal actions".
         /// </summary>
         public List<Tuple<Noah4Patient, List<Noah4Action>>> GetJournalActions()
         {
@@ -130,16 +130,17 @@ namespace NoahDatabaseCore.AdvancedSearch
             catch (Exception ex)
             {
                 LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType).Fatal(ex.Message, ex);
-                return new List<Tuple<Noah4Patient, List<Noah4Action>>>();
+                return null;
             }
         }
 
         public void GetActionData(int id, out byte[] publicBlob, out byte[] privateBlob)
         {
+            System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+
             try
             {
-                // Forces en-US formatting on the calling thread; the change stays on that thread
-                // after the method returns.
+                // Forces en-US formatting on the calling thread until the method returns.
                 Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US", false);
 
                 DataSet ds = SqlClient.Get_Action_NodeData(Qry.COMMANDGETNODEDATAFORACTION, _databaseManager.DBConn, id);
@@ -162,6 +163,10 @@ namespace NoahDatabaseCore.AdvancedSearch
                 LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType).Fatal(ex.Message, ex);
                 publicBlob = null;
                 privateBlob = null;
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
     }

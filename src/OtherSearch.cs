@@ -265,7 +265,7 @@ namespace NoahDatabaseCore.AdvancedSearch
             // after it.
             command.Parameters.Add("@ActionUserName", SqlDbType.NVarChar, 100).Value = asd.ActionUserName;
 
-            if (asd.SearchInDatabaseIdentifiers.Length == 0)
+            if (asd.SearchInDatabaseIdentifiers == null || asd.SearchInDatabaseIdentifiers.Length == 0)
             {
                 return null;
             }
@@ -278,14 +278,13 @@ namespace NoahDatabaseCore.AdvancedSearch
             int databasesSearch = 0;
             bool hospitalContext = false;
 
-            // Every identifier sets bit 1. hospitalContext takes the value of the last identifier,
-            // so its order decides the branch; any value other than 01 counts as hospital.
+            // Every identifier sets bit 1. Any identifier other than 01 makes it a hospital search,
+            // wherever it stands in the list.
             foreach (int gas in asd.SearchInDatabaseIdentifiers)
             {
                 if (gas == 01)/// Only GDT
                 {
                     databasesSearch |= 1;
-                    hospitalContext = false;
                 }
                 else /// GDT and Hospital - >  both gdt and hospital,  202=10 and 203=11 are always hospital
                 {
@@ -342,7 +341,7 @@ namespace NoahDatabaseCore.AdvancedSearch
             SqlCommand command = new SqlCommand();
             command.Parameters.Add("@PatientUserName", SqlDbType.NVarChar, 100).Value = asd.PatientUserName;
 
-            if (asd.SearchInDatabaseIdentifiers.Length == 0)
+            if (asd.SearchInDatabaseIdentifiers == null || asd.SearchInDatabaseIdentifiers.Length == 0)
             {
                 return null;
             }
@@ -360,7 +359,6 @@ namespace NoahDatabaseCore.AdvancedSearch
                 if (gas == 01)/// Only GDT
                 {
                     databasesSearch |= 1;
-                    hospitalContext = false;
                 }
                 else /// GDT and Hospital - >  both gdt and hospital,  202=10 and 203=11 are always hospital
                 {

@@ -164,7 +164,6 @@ namespace NoahDatabaseCore.AdvancedSearch
                 if (gas == 01)/// Only GDT
                 {
                     databasesSearch |= 1;
-                    hospitalContext = false;
                 }
                 else /// GDT and Hospital - >  both gdt and hospital,  202=10 and 203=11 are always hospital
                 {

@@ -95,6 +95,7 @@ namespace NoahDatabaseCore.Tests
             Assert.Equal(new[] { 1 }, _manager.SearchOtherData(new AdvancedSearchData { ActionUserName = "doc1", SearchInDatabaseIdentifiers = Gdt }));
             Assert.Equal(new[] { 1, 3 }, _manager.SearchOtherData(new AdvancedSearchData { ActionUserName = "doc1", SearchInDatabaseIdentifiers = Hospital }).OrderBy(id => id));
             Assert.Equal(new[] { 2 }, _manager.SearchOtherData(new AdvancedSearchData { PatientUserName = "bert", SearchInDatabaseIdentifiers = Hospital }));
+            Assert.Null(_manager.SearchOtherData(new AdvancedSearchData { ActionUserName = "doc1" }));
         }
 
         [Fact]
