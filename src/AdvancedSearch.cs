@@ -122,10 +122,8 @@ namespace NoahDatabaseCore.AdvancedSearch
         {
             try
             {
-                List<Tuple<Noah4Patient, List<Noah4Action>>> jan = SqlClient.GetData(Qry.COMMANDSEARCHJOURNALACTIONS, 
+                return SqlClient.GetData(Qry.COMMANDSEARCHJOURNALACTIONS, 
                     _databaseManager.DBConn, null, Convert.ToString((int)LastActionType.JournalAction), (int)LastActionType.OtherIndication,  (int)LastActionType.OwnJournalNote);
-
-                return jan;
             }
             catch (Exception ex)
             {

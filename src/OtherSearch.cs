@@ -293,26 +293,18 @@ namespace NoahDatabaseCore.AdvancedSearch
                 }
             }
 
-            string queryDatabaseSchema;
-
             if (databasesSearch == 1 && !hospitalContext) /////GDT
             {
                 // Removing "Database" turns "[NOAHDatabaseName]" into "[NOAHName]". This branch
                 // also adds a DatabaseID = 1 filter.
-                queryDatabaseSchema = queryDefaultSchema.Replace("Database", "") + " AND DatabaseID = 1";
-
-                command.CommandText = queryDatabaseSchema;
+                command.CommandText = queryDefaultSchema.Replace("Database", "") + " AND DatabaseID = 1";
                 return _searchHelper.DoQuery(command, "Other data - only GDT");
             }
             else 
             {
-                string query = queryDefaultSchema;
                 // In the hospital branch the schema object rewrites the query to use views, and
                 // the database-name placeholder stays for it to replace.
-                query = _searchHelper.DatabaseManager.DatabaseSchema.ModifyQueryForViews(query);
-
-
-                command.CommandText = query;
+                command.CommandText = _searchHelper.DatabaseManager.DatabaseSchema.ModifyQueryForViews(queryDefaultSchema);
                 return _searchHelper.DoQuery(command, "Other data - GDT and H");
             }
         }
@@ -367,23 +359,16 @@ namespace NoahDatabaseCore.AdvancedSearch
                 }
             }
 
-            string queryDatabaseSchema;
-
             if (databasesSearch == 1 && !hospitalContext) /////GDT
             {
                 // Unlike the action-user variant, this branch adds no DatabaseID filter.
-                queryDatabaseSchema = queryDefaultSchema.Replace("Database", "");
-
-                command.CommandText = queryDatabaseSchema;
+                command.CommandText = queryDefaultSchema.Replace("Database", "");
                 return _searchHelper.DoQuery(command, "Other data - only GDT");
             }
             else 
             {
                 string query = queryDefaultSchema;
-                query = _searchHelper.DatabaseManager.DatabaseSchema.ModifyQueryForViews(query);
-
-
-                command.CommandText = query;
+                command.CommandText = _searchHelper.DatabaseManager.DatabaseSchema.ModifyQueryForViews(queryDefaultSchema);
                 return _searchHelper.DoQuery(command, "Other data - GDT and H");
             }
         }

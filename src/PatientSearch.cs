@@ -140,7 +140,7 @@ namespace NoahDatabaseCore.AdvancedSearch
             // A negative sex means "any".
             if (asd.PatientSex > -1)
             {
-                queryDefaultSchema += AddToGroup(LogicalOperator.And, "LA.Sex = @Sex", "@Sex", SqlDbType.Int, (int)asd.PatientSex, ref groupCount);
+                queryDefaultSchema += AddToGroup(LogicalOperator.And, "LA.Sex = @Sex", "@Sex", SqlDbType.Int, asd.PatientSex, ref groupCount);
             }
 
 
@@ -172,21 +172,16 @@ namespace NoahDatabaseCore.AdvancedSearch
                 }
             }
 
-            string queryDatabaseSchema;
-
             if (databasesSearch == 1 && !hospitalContext) /////GDT
             {
-                queryDatabaseSchema = queryDefaultSchema.Replace("Database", "");
-                _command.CommandText = queryDatabaseSchema;
+                _command.CommandText = queryDefaultSchema.Replace("Database", "");
 
                 // IDs of 0 or less are dropped. Birthday is read, then discarded.
                 return _searchHelper.DatabaseManager.GetListOfThings(_command, d => new PatientIdBirthDay { id = (int)d[0], Birthday = (DateTime)d[1] }, d => d.id > 0).Select(pat => pat.id).ToList();
             }
             else //// Hospital
             {
-                string query = queryDefaultSchema;
-                query = _searchHelper.DatabaseManager.DatabaseSchema.ModifyQueryForViews(query);
-                _command.CommandText = query;
+                _command.CommandText = _searchHelper.DatabaseManager.DatabaseSchema.ModifyQueryForViews(queryDefaultSchema);
 
 
                 return _searchHelper.DatabaseManager.GetListOfThings(_command, d => new PatientIdBirthDay { id = (int)d[0], Birthday = (DateTime)d[1] }, d => d.id > 0).Select(pat => pat.id).ToList();

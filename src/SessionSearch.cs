@@ -88,9 +88,7 @@ namespace NoahDatabaseCore.AdvancedSearch
             command.Parameters.Add("@MinDate", SqlDbType.DateTime).Value = minDate;
             command.Parameters.Add("@MaxDate", SqlDbType.DateTime).Value = maxDate;
 
-            string getPatientsWithActionsInDateIntervalByUser = Qry.GETPATIENTSWITHACTIONSINDATEINTERVALBYUSER;
-
-            command.CommandText = getPatientsWithActionsInDateIntervalByUser;
+            command.CommandText = Qry.GETPATIENTSWITHACTIONSINDATEINTERVALBYUSER;
 
 
             // Modified query for textFilter (Action)
@@ -127,9 +125,7 @@ namespace NoahDatabaseCore.AdvancedSearch
             command.Parameters.Add("@MinDate", SqlDbType.DateTime).Value = minDate;
             command.Parameters.Add("@MaxDate", SqlDbType.DateTime).Value = maxDate;
 
-            string getPatientsWithActionsInDateInterval = Qry.GETPATIENTSWITHACTIONSINDATEINTERVAL;
-
-            command.CommandText = getPatientsWithActionsInDateInterval;
+            command.CommandText = Qry.GETPATIENTSWITHACTIONSINDATEINTERVAL;
 
             // Modified query for textFilter (Action)
             int actionType = Utilities.GetComboDataFromStringKey<int>(command, "ActionType", "ActionByUID", "0");
