@@ -270,19 +270,19 @@ namespace NoahDatabaseCore.AdvancedSearch
                 return null;
             }
 
-            //1) gas=11 is always hospital
-            //2) gas=10 is always hospital
-            //3) gas=01 is always gdt
-            //4) gas=00 does not exist
+            //1) databaseIdentifier=11 is always hospital
+            //2) databaseIdentifier=10 is always hospital
+            //3) databaseIdentifier=01 is always gdt
+            //4) databaseIdentifier=00 does not exist
 
             int databasesSearch = 0;
             bool hospitalContext = false;
 
             // Every identifier sets bit 1. Any identifier other than 01 makes it a hospital search,
             // wherever it stands in the list.
-            foreach (int gas in asd.SearchInDatabaseIdentifiers)
+            foreach (int databaseIdentifier in asd.SearchInDatabaseIdentifiers)
             {
-                if (gas == 01)/// Only GDT
+                if (databaseIdentifier == 01)/// Only GDT
                 {
                     databasesSearch |= 1;
                 }
@@ -338,17 +338,17 @@ namespace NoahDatabaseCore.AdvancedSearch
                 return null;
             }
 
-            //1) gas=11 is always hospital
-            //2) gas=10 is always hospital
-            //3) gas=01 is always gdt
-            //4) gas=00 does not exist
+            //1) databaseIdentifier=11 is always hospital
+            //2) databaseIdentifier=10 is always hospital
+            //3) databaseIdentifier=01 is always gdt
+            //4) databaseIdentifier=00 does not exist
 
             int databasesSearch = 0;
             bool hospitalContext = false;
 
-            foreach (int gas in asd.SearchInDatabaseIdentifiers)
+            foreach (int databaseIdentifier in asd.SearchInDatabaseIdentifiers)
             {
-                if (gas == 01)/// Only GDT
+                if (databaseIdentifier == 01)/// Only GDT
                 {
                     databasesSearch |= 1;
                 }
