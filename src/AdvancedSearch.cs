@@ -232,7 +232,7 @@ namespace NoahDatabaseCore.AdvancedSearch
         /// <summary>
         /// The flag is ignored; every call to Dispose writes the timing line again.
         /// </summary>
-        private void Dispose(bool disposed)
+        private void Dispose(bool disposing)
         {
             try
             {
