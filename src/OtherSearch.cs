@@ -367,7 +367,6 @@ namespace NoahDatabaseCore.AdvancedSearch
             }
             else 
             {
-                string query = queryDefaultSchema;
                 command.CommandText = _searchHelper.DatabaseManager.DatabaseSchema.ModifyQueryForViews(queryDefaultSchema);
                 return _searchHelper.DoQuery(command, "Other data - GDT and H");
             }
